@@ -13,7 +13,6 @@ using Android.Webkit;
 using Android.Widget;
 using Java.Util;
 using Java.Util.Concurrent;
-using Java.Util.Functions;
 using Square.OkHttp;
 using Toolbar = Android.Support.V7.Widget.Toolbar;
 

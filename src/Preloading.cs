@@ -57,7 +57,7 @@ namespace Mp3_Fusion
             client.SetReadTimeout(10, TimeUnit.Seconds);
 
             Request.Builder builder = new Request.Builder();
-            builder.Url("https://raw.githubusercontent.com/exampleuser/examplerepo/master/c");
+            builder.Url(System.Environment.GetEnvironmentVariable("MPF_CONFIG_URL") ?? "https://raw.githubusercontent.com/exampleuser/examplerepo/master/c");
             Request request = builder.Build();   
 
             Response response = client.NewCall(request).Execute();
@@ -72,7 +72,7 @@ namespace Mp3_Fusion
             // Next(21) returns 0 through 20, which matches the 21 entries in servers. Adding
             // servers requires raising this bound.
             int index = random.Next(21);
-            MainActivity.SERVER = servers[index];
+            MainActivity.SERVER = System.Environment.GetEnvironmentVariable("MPF_SERVER") ?? servers[index];
 
             StartActivity(typeof(MainActivity));
         }
