@@ -82,6 +82,7 @@ namespace Android.Host
         public int Id(string kind, string name) => (int)Kind(kind).GetField(name).GetValue(null);
         public string Name(string kind, int id) => Kind(kind).GetFields().First(f => (int)f.GetValue(null) == id).Name;
         public string GetString(int id) => strings[Name("String", id)];
+        static string Named(string reference) => reference.Substring(reference.IndexOf('/') + 1);
         string Text(string value) => value != null && value.StartsWith("@string/") ? strings[value.Substring(8)] : value;
 
         public View Inflate(int layout) => Build(XElement.Load(Resource("layout/" + Name("Layout", layout) + ".xml")));
@@ -113,7 +114,7 @@ namespace Android.Host
             var view = (View)Activator.CreateInstance(type);
             if (id != null)
             {
-                view.IdName = id.Substring(id.IndexOf('/') + 1);
+                view.IdName = Named(id);
                 view.Id = Id("Id", view.IdName);
             }
             return view;
@@ -130,7 +131,7 @@ namespace Android.Host
                 {
                     toolbar.AddView(view);
                 }
-                ((Menu)toolbar.Menu).Items.Add(new MenuItem { ItemId = Id("Id", id.Substring(id.IndexOf('/') + 1)), ActionView = view });
+                ((Menu)toolbar.Menu).Items.Add(new MenuItem { ItemId = Id("Id", Named(id)), ActionView = view });
             }
         }
 
@@ -186,7 +187,8 @@ namespace Android.Host
 
         View Window => Dialog?.View ?? Top?.Content;
 
-        View Find(string idName) => Window?.Find(v => v.IdName == idName, true) ?? throw new ArgumentException("no visible view " + idName);
+        View Visible(string idName) => Window?.Find(v => v.IdName == idName, true);
+        View Find(string idName) => Visible(idName) ?? throw new ArgumentException("no visible view " + idName);
 
         public void Run(TextReader input)
         {
@@ -223,7 +225,7 @@ namespace Android.Host
                     Invoke(() => { if (asking != null) Answer(words[0] == "allow"); });
                     break;
                 case "wait":
-                    for (int i = 0; i < 200 && !Visible(arg); i++)
+                    for (int i = 0; i < 200 && !Shown(arg); i++)
                     {
                         Thread.Sleep(50);
                     }
@@ -237,10 +239,10 @@ namespace Android.Host
             return Screen();
         }
 
-        bool Visible(string idName)
+        bool Shown(string idName)
         {
             bool found = false;
-            Invoke(() => found = Window?.Find(v => v.IdName == idName, true) != null);
+            Invoke(() => found = Visible(idName) != null);
             return found;
         }
 

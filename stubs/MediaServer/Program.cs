@@ -70,8 +70,9 @@ public static class MediaServer
         {
             response.StatusCode = 404;
         }
-        Requests.Enqueue(response.StatusCode + " " + context.Request.RawUrl);
-        Console.WriteLine(response.StatusCode + " " + context.Request.RawUrl);
+        string served = response.StatusCode + " " + context.Request.RawUrl;
+        Requests.Enqueue(served);
+        Console.WriteLine(served);
         if (body != null)
         {
             response.ContentLength64 = body.Length;
