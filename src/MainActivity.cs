@@ -146,6 +146,10 @@ namespace Mp3_Fusion
                 Request request = builder.Build();   
 
                 Response response = client.NewCall(request).Execute();
+                if (!response.IsSuccessful)
+                {
+                    throw new Java.IO.IOException("Search failed with " + response.Code());
+                }
                 string body = response.Body().String();
 
                 // The response body must be a JSON array of objects with title, time and code.
@@ -185,7 +189,20 @@ namespace Mp3_Fusion
                 ProgressBar prog = activity.FindViewById<ProgressBar>(Resource.Id.search_progress);
                 prog.Visibility = ViewStates.Visible;
 
-                Thread thread = new Thread(Search);
+                // A failed search hides the progress and says so, instead of ending the app.
+                Thread thread = new Thread(() => {
+                    try
+                    {
+                        Search();
+                    }
+                    catch (Exception)
+                    {
+                        activity.RunOnUiThread(()=>{
+                            activity.FindViewById<ProgressBar>(Resource.Id.search_progress).Visibility = ViewStates.Invisible;
+                            Toast.MakeText(activity, "Search failed", ToastLength.Short).Show();
+                        });
+                    }
+                });
                 thread.Start();
 
                 // The check runs before the increment, so ads load on the 1st, 4th, 7th and later
@@ -383,8 +400,10 @@ namespace Mp3_Fusion
             Xamarin.Essentials.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
 
             // A denial triggers an immediate new request. This repeats until the permission is
-            // granted, and base handling is skipped in that case.
-            if (grantResults.Length > 0 && grantResults[0] != Permission.Granted)
+            // granted, and base handling is skipped in that case. After "don't ask again" the
+            // system would deny each request at once, so no new request is made.
+            if (grantResults.Length > 0 && grantResults[0] != Permission.Granted
+                && ShouldShowRequestPermissionRationale(Android.Manifest.Permission.WriteExternalStorage))
             {
                 RequestPermissions(new string[] {
                 Android.Manifest.Permission.WriteExternalStorage

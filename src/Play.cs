@@ -142,7 +142,20 @@ namespace Mp3_Fusion
 
                 // OkHttp's Execute blocks, so the network work must stay off the UI thread. Every
                 // view change below is posted back with RunOnUiThread.
-                System.Threading.Thread thread = new System.Threading.Thread(Download);
+                // A failed download hides the bar and says so, instead of ending the app.
+                System.Threading.Thread thread = new System.Threading.Thread(() => {
+                    try
+                    {
+                        Download();
+                    }
+                    catch (Exception)
+                    {
+                        activity.RunOnUiThread(()=>{
+                            activity.FindViewById<ProgressBar>(Resource.Id.prog).Visibility = ViewStates.Gone;
+                            Toast.MakeText(activity.ApplicationContext, "Download failed", ToastLength.Short).Show();
+                        });
+                    }
+                });
                 thread.Start();
             }
 
@@ -174,6 +187,11 @@ namespace Mp3_Fusion
 
                 Request request = builder.Build();
                 Response response = client.NewCall(request).Execute();
+                // An error status fails the download, so its body is not saved as the song.
+                if (!response.IsSuccessful)
+                {
+                    throw new Java.IO.IOException("Download failed with " + response.Code());
+                }
                 long totalBytes = response.Body().ContentLength();
                 Stream inputStream = response.Body().ByteStream();
                 // Slashes are stripped from the title so it cannot create subdirectories. A title
@@ -197,8 +215,9 @@ namespace Mp3_Fusion
                     Toast.MakeText(activity.ApplicationContext, "Downloading...", ToastLength.Short).Show();
                     ProgressBar prog = activity.FindViewById<ProgressBar>(Resource.Id.prog);
                     // The bar switches from indeterminate to determinate only once the response is
-                    // open and bytes are about to arrive.
-                    prog.Indeterminate = false;
+                    // open and bytes are about to arrive, and only when the length (-1 if unknown)
+                    // is known.
+                    prog.Indeterminate = totalBytes < 0;
                     prog.Progress = 0;
                 });
 

@@ -40,7 +40,21 @@ namespace Mp3_Fusion
 
         private void GetData()
         {
-            Thread thread = new Thread(Request);
+            // Without the config the app cannot go on, so a failed request closes it with a
+            // message, instead of ending it with an error.
+            Thread thread = new Thread(() => {
+                try
+                {
+                    Request();
+                }
+                catch (System.Exception)
+                {
+                    RunOnUiThread(() => {
+                        Finish();
+                        Toast.MakeText(this, "Connection failed", ToastLength.Long).Show();
+                    });
+                }
+            });
             thread.Start();
         }
 
@@ -61,6 +75,10 @@ namespace Mp3_Fusion
             Request request = builder.Build();   
 
             Response response = client.NewCall(request).Execute();
+            if (!response.IsSuccessful)
+            {
+                throw new Java.IO.IOException("Config request failed with " + response.Code());
+            }
             string body = response.Body().String();
 
             // The statics must be set before StartActivity. MainActivity.OnCreate reads config

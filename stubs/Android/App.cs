@@ -43,6 +43,7 @@ namespace Android.App
         public void Finish() => Device.Current.Post(() => Device.Current.Finish(this));
         public Permission CheckSelfPermission(string permission) => Device.Current.Granted.Contains(permission) ? Permission.Granted : Permission.Denied;
         public void RequestPermissions(string[] permissions, int requestCode) => Device.Current.Ask(this, permissions, requestCode);
+        public bool ShouldShowRequestPermissionRationale(string permission) => Device.Current.Denied.Contains(permission);
 
         public void RunOnUiThread(Action action)
         {

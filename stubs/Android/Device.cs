@@ -30,7 +30,7 @@ namespace Android.Host
         public readonly Context App = new Context();
         public readonly XElement Manifest;
         public readonly List<Activity> Stack = new List<Activity>();
-        public readonly HashSet<string> Granted = new HashSet<string>();
+        public readonly HashSet<string> Granted = new HashSet<string>(), Denied = new HashSet<string>(), Refused = new HashSet<string>();
         public AlertDialog Dialog;
         Activity asking;
         string[] asked;
@@ -167,20 +167,28 @@ namespace Android.Host
             }
         }
 
+        /// <summary>Shows the prompt; permissions denied with "don't ask again" are denied at once, with no prompt.</summary>
         public void Ask(Activity activity, string[] permissions, int requestCode)
         {
+            if (permissions.All(Refused.Contains))
+            {
+                Out.WriteLine("permission refused at once: " + string.Join(", ", permissions));
+                Post(() => activity.OnRequestPermissionsResult(requestCode, permissions, permissions.Select(p => Permission.Denied).ToArray()));
+                return;
+            }
             asking = activity;
             asked = permissions;
             askCode = requestCode;
         }
 
-        void Answer(bool allow)
+        void Answer(bool allow, bool forever)
         {
             var activity = asking;
             asking = null;
-            if (allow)
+            (allow ? Granted : forever ? Refused : Denied).UnionWith(asked);
+            if (forever)
             {
-                Granted.UnionWith(asked);
+                Denied.ExceptWith(asked);
             }
             activity.OnRequestPermissionsResult(askCode, asked, asked.Select(p => allow ? Permission.Granted : Permission.Denied).ToArray());
         }
@@ -222,7 +230,7 @@ namespace Android.Host
                     break;
                 case "allow":
                 case "deny":
-                    Invoke(() => { if (asking != null) Answer(words[0] == "allow"); });
+                    Invoke(() => { if (asking != null) Answer(words[0] == "allow", arg == "forever"); });
                     break;
                 case "wait":
                     for (int i = 0; i < 200 && !Shown(arg); i++)
@@ -233,7 +241,7 @@ namespace Android.Host
                 case "screen":
                     break;
                 default:
-                    Out.WriteLine("commands: tap ID [ROW], search TEXT, nav, back, allow, deny, wait ID, screen");
+                    Out.WriteLine("commands: tap ID [ROW], search TEXT, nav, back, allow, deny [forever], wait ID, screen");
                     break;
             }
             return Screen();
@@ -260,7 +268,7 @@ namespace Android.Host
                 }
                 if (asking != null)
                 {
-                    screen.WriteLine("== permission prompt: " + string.Join(", ", asked) + " (allow or deny)");
+                    screen.WriteLine("== permission prompt: " + string.Join(", ", asked) + " (allow, deny or deny forever)");
                 }
             });
             Out.Write(screen);

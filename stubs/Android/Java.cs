@@ -30,6 +30,8 @@ namespace Java.IO
 
     public class IOException : Exception
     {
+        public IOException() { }
+        public IOException(string message) : base(message) { }
         public void PrintStackTrace() => Console.Error.WriteLine(this);
     }
 

@@ -61,9 +61,12 @@ namespace Square.OkHttp
 
     public class Response
     {
+        readonly HttpResponseMessage message;
         readonly ResponseBody body;
-        internal Response(HttpResponseMessage message) { body = new ResponseBody(message); }
+        internal Response(HttpResponseMessage message) { this.message = message; body = new ResponseBody(message); }
         public ResponseBody Body() => body;
+        public int Code() => (int)message.StatusCode;
+        public bool IsSuccessful => message.IsSuccessStatusCode;
     }
 
     public class ResponseBody

@@ -26,6 +26,10 @@ namespace Mp3_Fusion.Tests
             Assert.Contains("SearchView searchview", main);
             Assert.Contains("TextView search_hint \"Search for a song above\"", main);
             Assert.Contains("ad: banner", phone.Log.ToString());
+
+            var failed = new Phone(configPath: "/gone");
+            Assert.True(failed.Printed("toast: Connection failed"));
+            Assert.StartsWith("== home screen", failed.Do("screen"));
         }
 
         [Fact]
@@ -46,6 +50,11 @@ namespace Mp3_Fusion.Tests
             Assert.Contains("permission prompt: android.permission.WRITE_EXTERNAL_STORAGE", phone.Do("wait toolbar"));
             Assert.Contains("permission prompt", phone.Do("deny"));
             Assert.DoesNotContain("permission prompt", phone.Do("allow"));
+
+            phone.Start();
+            phone.Do("wait toolbar");
+            Assert.DoesNotContain("permission prompt", phone.Do("deny forever"));
+            Assert.DoesNotContain("refused at once", phone.Log.ToString());
         }
 
         [Fact]
@@ -65,6 +74,12 @@ namespace Mp3_Fusion.Tests
             Assert.DoesNotContain("row 2", rows);
             Assert.Contains("song_name \"Rock & Roll\"", phone.Search("Rock & Roll"));
             Assert.Contains(MediaServer.Requests, r => r.EndsWith("query=Rock%20%26%20Roll"));
+
+            var failed = new Phone(serverPath: "/gone");
+            failed.Do("wait toolbar");
+            failed.Do("search love");
+            Assert.True(failed.Printed("toast: Search failed"));
+            Assert.DoesNotContain("search_progress", failed.Do("screen"));
         }
 
         [Fact]
@@ -169,6 +184,14 @@ namespace Mp3_Fusion.Tests
             Assert.Contains("LinearLayout open_wrapper", phone.Do("screen"));
             Assert.Equal(100, phone.Device.Top.FindViewById<ProgressBar>(Resource.Id.prog).Progress);
             Assert.Equal(1, phone.Prefs.GetInt("dw", 0));
+
+            var failed = new Phone();
+            failed.Open(1);
+            File.WriteAllText(Path.Combine(failed.Folder, "server", "songs.tsv"), "");
+            failed.Do("tap pl_container");
+            Assert.True(failed.Printed("toast: Download failed"));
+            Assert.DoesNotContain("prog", failed.Do("screen"));
+            Assert.False(File.Exists(failed.Downloads("LoveHate.mp3")));
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace Mp3_Fusion.Tests
 {
     /// <summary>
     /// The app on a new device, started as the start command does, against its own replacement
-    /// server on a copy of the sample data with the given config.
+    /// server on a copy of the sample data with the given config, at the given paths of it.
     /// </summary>
     public sealed class Phone
     {
@@ -22,7 +22,7 @@ namespace Mp3_Fusion.Tests
         public readonly StringWriter Log = new StringWriter();
         public Device Device;
 
-        public Phone(string config = Config)
+        public Phone(string config = Config, string configPath = "/c", string serverPath = "")
         {
             string data = Directory.CreateDirectory(Path.Combine(Folder, "server")).FullName;
             foreach (var file in Directory.GetFiles(Data("")))
@@ -37,8 +37,8 @@ namespace Mp3_Fusion.Tests
             MediaServer.Start(port, data);
             MediaServer.Requests.Clear();
             Server = "http://127.0.0.1:" + port;
-            Environment.SetEnvironmentVariable("MPF_CONFIG_URL", Server + "/c");
-            Environment.SetEnvironmentVariable("MPF_SERVER", Server);
+            Environment.SetEnvironmentVariable("MPF_CONFIG_URL", Server + configPath);
+            Environment.SetEnvironmentVariable("MPF_SERVER", Server + serverPath);
             Start();
         }
 
@@ -54,6 +54,16 @@ namespace Mp3_Fusion.Tests
         }
 
         public string Do(string command) => Device.Do(command);
+
+        /// <summary>Waits (up to 10 s) until the device has printed the text.</summary>
+        public bool Printed(string text)
+        {
+            for (int i = 0; i < 200 && !Log.ToString().Contains(text); i++)
+            {
+                System.Threading.Thread.Sleep(50);
+            }
+            return Log.ToString().Contains(text);
+        }
 
         public string Search(string query)
         {
