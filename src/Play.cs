@@ -196,9 +196,9 @@ namespace Mp3_Fusion
                 Stream inputStream = response.Body().ByteStream();
                 // Slashes are stripped from the title so it cannot create subdirectories. A title
                 // of "AC/DC" becomes "ACDC.mp3".
-                string a = Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDownloads).AbsolutePath + "/" + activity.title.Replace("/", "") + ".mp3";
+                string path = Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDownloads).AbsolutePath + "/" + activity.title.Replace("/", "") + ".mp3";
 
-                Java.IO.File file = new Java.IO.File(a);
+                Java.IO.File file = new Java.IO.File(path);
                 // FileOutputStream below truncates an existing file, so a second download of the
                 // same title overwrites it.
                 if (!file.Exists()) {
@@ -299,12 +299,12 @@ namespace Mp3_Fusion
 
                 public void OnClick(View v)
                 {
-                    string ext = Android.Webkit.MimeTypeMap.Singleton.GetMimeTypeFromExtension("mp3");
+                    string mimeType = Android.Webkit.MimeTypeMap.Singleton.GetMimeTypeFromExtension("mp3");
 
                     Intent intent = new Intent();
                     intent.SetAction(Android.Content.Intent.ActionView);
                     intent.SetDataAndType(FileProvider.GetUriForFile(activity.ApplicationContext, activity.ApplicationContext.PackageName
-                                                                        + ".LocalFileProvider", file), ext);
+                                                                        + ".LocalFileProvider", file), mimeType);
                     // The read grant lets the receiving app open the content URI without storage
                     // permission.
                     intent.AddFlags(ActivityFlags.GrantReadUriPermission);
