@@ -111,8 +111,7 @@ namespace Mp3_Fusion
             bannerView.AdSize = AdSize.SmartBanner;
             bannerView.AdUnitId = "ca-app-pub-0000000000000000/0000000000";
 
-            var addd = new AdRequest.Builder();
-            bannerView.LoadAd(addd.Build());
+            bannerView.LoadAd(new AdRequest.Builder().Build());
             var uiContainer = FindViewById<ViewGroup>(Resource.Id.layout_root);
             var uiParams = new RelativeLayout.LayoutParams(RelativeLayout.LayoutParams.WrapContent, RelativeLayout.LayoutParams.WrapContent);
             uiParams.AddRule(LayoutRules.AlignParentBottom);
