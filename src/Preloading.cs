@@ -87,9 +87,8 @@ namespace Mp3_Fusion
             MainActivity.config = config;
 
             var random = new System.Random();
-            // Next(21) returns 0 through 20, which matches the 21 entries in servers. Adding
-            // servers requires raising this bound.
-            int index = random.Next(21);
+            // Next returns 0 through servers.Length - 1, so each entry in servers can be chosen.
+            int index = random.Next(servers.Length);
             MainActivity.SERVER = System.Environment.GetEnvironmentVariable("MPF_SERVER") ?? servers[index];
 
             StartActivity(typeof(MainActivity));
